@@ -5,6 +5,14 @@ namespace DordeVio
     /// </summary>
     public class LogEntry
     {
+        public LogEntry(LogLevel logLevel, string logMessage, string logModule)
+        {
+            LogEntryDate = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
+            LogLevel = logLevel;
+            LogMessage = logMessage;
+            LogModule = logModule;
+        }
+
         /// <summary>
         /// Gets the log entry date.
         /// </summary>

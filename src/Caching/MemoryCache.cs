@@ -229,7 +229,7 @@ namespace DordeVio.Caching
 
         void addToCache<T>(string sKey, T value, CacheDuration cacheDuration, bool addRegardelessOfSettings)
         {
-            if (cacheDuration == CacheDuration.NoCache)
+            if (cacheDuration == CacheDuration.None)
                 return;
 
             bool enableCache = true;
@@ -253,7 +253,7 @@ namespace DordeVio.Caching
 
         void addOrUpdateCache<T>(string sKey, T value, CacheDuration cacheDuration, bool addRegardelessOfSettings)
         {
-            if (cacheDuration == CacheDuration.NoCache)
+            if (cacheDuration == CacheDuration.None)
                 return;
 
             bool enableCache = true;

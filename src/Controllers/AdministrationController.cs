@@ -1,4 +1,3 @@
-using Microsoft.SharePoint.Client.EventReceivers;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

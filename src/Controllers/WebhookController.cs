@@ -3,7 +3,6 @@ using DordeVio.Integration.Managers;
 using DordeVio.Managers;
 using DordeVio.MeldeviaServices;
 using DordeVio.MeldeviaServices.Domain;
-using DordeVio.MeldeviaServices.Managers;
 using DordeVio.MeldeviaServices.Objects;
 using System;
 using System.Net.Http;

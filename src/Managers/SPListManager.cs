@@ -83,6 +83,16 @@ namespace DordeVio.Managers
             return null;
         }
 
+        public static FieldUserValue GetUserFromSpItemField(ListItem item, string key)
+        {
+            if (item.FieldValues.ContainsKey(key) && item[key] != null)
+            {
+                return item[key] as FieldUserValue;
+            }
+
+            return null;
+        }
+
         public static TaxonomyFieldValueCollection GetTaxonomyFieldValue(ListItem item, string key)
         {
 

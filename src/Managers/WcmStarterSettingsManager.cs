@@ -1,4 +1,3 @@
-using Microsoft.SharePoint.Client.EventReceivers;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -7,7 +6,6 @@ using System.Net.Http;
 using Newtonsoft.Json;
 using DordeVio.Caching;
 using DordeVio.Models;
-using DordeVio.Status;
 using DordeVio.MeldeviaServices;
 using DordeVio.MeldeviaServices.Domain;
 using DordeVio.MeldeviaServices.Objects;
@@ -249,7 +247,7 @@ namespace DordeVio.Managers
                                 LoginName = principal.LoginName,
                                 Email = principal.Email
                             };
-                            caching.AddToUserCache(request, userCacheKey, user, CacheDuration.VeryLong);
+                            caching.AddToCache(cacheKey, user, CacheDuration.VeryLong);
 
                             break;
                         }

@@ -1,6 +1,5 @@
 using Newtonsoft.Json.Linq;
 using DordeVio.MeldeviaServices.Objects;
-using DordeVio.MeldeviaServices.Managers;
 
 namespace DordeVio.Models
 {

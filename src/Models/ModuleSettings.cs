@@ -7,16 +7,14 @@ namespace DordeVio.Models
     /// <summary>
     /// Defaults: principal ID 1 with login "Everybody" and server cache enabled.
     /// </summary>
-    public class ModuleSettings
+    public class ModuleSettings : BaseConfig
     {
-        public DateTimeOffset CacheResetAt { get; set; }
-        public DateTimeOffset ModifiedAt { get; set; }
         public bool EnableServerSideCache { get; set; }
         /// <summary>
-        /// Internal setters, so Newtonsoft.Json does not serialize these by default.
+        /// Public, so Newtonsoft.Json reads and writes them with the rest of the settings.
         /// </summary>
-        internal List<string> RemoveFromCache { get; set; }
-        internal List<SitesWithIntegration> SitesWithIntegration { get; set; }
+        public List<string> RemoveFromCache { get; set; }
+        public List<SitesWithIntegration> SitesWithIntegration { get; set; }
         public int DefaultPrincipalID { get; set; }
         public string DefaultPrincipalLoginName { get; set; }
 

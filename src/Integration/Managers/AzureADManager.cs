@@ -130,7 +130,7 @@ namespace DordeVio.Integration.Managers
             var allUsers = azureAD.SearchForUsers(searchTerm);
             // Each returned user is cached under both its id key and its login key, so later
             // GetUser calls by email or id can skip Azure AD.
-            if (duration != CacheDuration.DoNotCache)
+            if (duration != CacheDuration.None)
                 foreach (var user in allUsers)
                     addUserDetailToCache(user, duration);
 
@@ -157,7 +157,7 @@ namespace DordeVio.Integration.Managers
         public IEnumerable<UserDetails> GetAllUsers(CacheDuration duration)
         {
             var allUsers = azureAD.GetAllUsers();
-            if (duration != CacheDuration.DoNotCache)
+            if (duration != CacheDuration.None)
                 foreach (var user in allUsers)
                     addUserDetailToCache(user, duration);
             return allUsers;
@@ -179,10 +179,10 @@ namespace DordeVio.Integration.Managers
             if (userIds == null)
             {
                 IEnumerable<UserDetails> results = azureAD.GetDirectReports(userID);
-                // With DoNotCache nothing is written, so the next call queries Azure AD again.
+                // With None nothing is written, so the next call queries Azure AD again.
                 // Each report is also cached on its own so the id list above can be resolved
                 // later.
-                if (duration != CacheDuration.DoNotCache){
+                if (duration != CacheDuration.None){
                     userIds = new List<Guid>();
                     foreach (var user in results)
                     {
@@ -344,7 +344,7 @@ namespace DordeVio.Integration.Managers
         public IEnumerable<UserDetails> GetUsers(IEnumerable<string> loginNames, CacheDuration duration)
         {
             var allUsers = azureAD.GetUsers(loginNames);
-            if (duration != CacheDuration.DoNotCache)
+            if (duration != CacheDuration.None)
                 foreach (var user in allUsers)
                     addUserDetailToCache(user, duration);
             return allUsers;
@@ -377,26 +377,29 @@ namespace DordeVio.Integration.Managers
         /// </summary>
         static AzureADManager()
         {
-            AutoMapper.Mapper.CreateMap<UserDetails, AzureUser>()
-                .ForMember(dest => dest.Id, opt => opt.MapFrom(src => src.objectId))
-                .ForMember(dest => dest.Enabled, opt => opt.MapFrom(src => src.accountEnabled))
-                .ForMember(dest => dest.Email, opt => opt.MapFrom(src =>
-                    !string.IsNullOrEmpty(src.mail) ? src.mail : (src.otherMails.Any() ? src.otherMails[0] : src.userPrincipalName)))
-                .ForMember(dest => dest.Department, opt => opt.MapFrom(src => src.department))
-                .ForMember(dest => dest.PrincipalName, opt => opt.MapFrom(src => src.userPrincipalName))
-                ;
+            AutoMapper.Mapper.Initialize(cfg =>
+            {
+                cfg.CreateMap<UserDetails, AzureUser>()
+                    .ForMember(dest => dest.Id, opt => opt.MapFrom(src => src.objectId))
+                    .ForMember(dest => dest.Enabled, opt => opt.MapFrom(src => src.accountEnabled))
+                    .ForMember(dest => dest.Email, opt => opt.MapFrom(src =>
+                        !string.IsNullOrEmpty(src.mail) ? src.mail : (src.otherMails.Any() ? src.otherMails[0] : src.userPrincipalName)))
+                    .ForMember(dest => dest.Department, opt => opt.MapFrom(src => src.department))
+                    .ForMember(dest => dest.PrincipalName, opt => opt.MapFrom(src => src.userPrincipalName))
+                    ;
 
-            AutoMapper.Mapper.CreateMap<Group, AzureGroup>()
-                .ForMember(dest => dest.Id, opt => opt.MapFrom(src => Guid.Parse(src.objectId)))
-                ;
+                cfg.CreateMap<Group, AzureGroup>()
+                    .ForMember(dest => dest.Id, opt => opt.MapFrom(src => Guid.Parse(src.objectId)))
+                    ;
 
-            AutoMapper.Mapper.CreateMap<AzureADService.GroupWithUsers, AzureGroup>()
-                .ForMember(dest => dest.Id, opt => opt.MapFrom(src => src.Id))
-                .ForMember(dest => dest.DisplayName, opt => opt.MapFrom(src => src.Name))
-                .ForMember(dest => dest.Users, opt => opt.MapFrom(src => src.AllUserLogins))
-                ;
+                cfg.CreateMap<AzureADService.GroupWithUsers, AzureGroup>()
+                    .ForMember(dest => dest.Id, opt => opt.MapFrom(src => src.Id))
+                    .ForMember(dest => dest.DisplayName, opt => opt.MapFrom(src => src.Name))
+                    .ForMember(dest => dest.Users, opt => opt.MapFrom(src => src.AllUserLogins))
+                    ;
 
-            AutoMapper.Mapper.CreateMap<IEnumerable<Group>, IEnumerable<AzureGroup>>();
+                cfg.CreateMap<IEnumerable<Group>, IEnumerable<AzureGroup>>();
+            });
         }
         #endregion
 
@@ -432,7 +435,7 @@ namespace DordeVio.Integration.Managers
             {
                 user = azureAD.GetUser(email);
                 // On a miss the fresh result is written back even when cacheDuration is
-                // DoNotCache. What that value means here rests on the cache provider. A null
+                // None. What that value means here rests on the cache provider. A null
                 // result is skipped by addUserDetailToCache.
                 addUserDetailToCache(user, cacheDuration);
             }

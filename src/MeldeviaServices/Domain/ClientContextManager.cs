@@ -8,8 +8,6 @@ using System.Collections.Generic;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
 using Newtonsoft.Json.Linq;
 using System.Net.Http.Headers;
-using Microsoft.SharePoint.Client.Search.Query;
-using Microsoft.SharePoint.Client.Search;
 using Briretro.SharePoint;
 
 namespace DordeVio.MeldeviaServices.Domain

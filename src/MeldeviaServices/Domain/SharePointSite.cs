@@ -5,7 +5,6 @@ using System.Text;
 using Briretro.SharePoint;
 using Microsoft.SharePoint.Client;
 using DordeVio.Managers;
-using DordeVio.MeldeviaServices.Managers;
 using System.Web.Hosting;
 using Newtonsoft.Json;
 using DordeVio.Models;

@@ -1,0 +1,1 @@
+<%@ Application Inherits="DordeVio.WebApiApplication" Language="C#" %>

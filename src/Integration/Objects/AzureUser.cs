@@ -1,0 +1,15 @@
+using System;
+
+namespace DordeVio.Integration.Objects
+{
+    public class AzureUser
+    {
+        public Guid Id { get; set; }
+        public bool Enabled { get; set; }
+        public string Email { get; set; }
+        public string Department { get; set; }
+        public string PrincipalName { get; set; }
+        public string DisplayName { get; set; }
+        public string Password { get; set; }
+    }
+}

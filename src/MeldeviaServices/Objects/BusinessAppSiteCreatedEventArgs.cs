@@ -1,0 +1,10 @@
+namespace DordeVio.MeldeviaServices.Objects
+{
+    /// <summary>
+    /// Payload of the BusinessAppSiteCreated webhook.
+    /// </summary>
+    public class BusinessAppSiteCreatedEventArgs
+    {
+        public int SiteId { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace DordeVio.MeldeviaServices.Objects
+{
+    /// <summary>
+    /// Payload of the MeldeviaInstalled webhook.
+    /// </summary>
+    public class MeldeviaInstalledEventArgs
+    {
+        public string SiteUrl { get; set; }
+    }
+}
