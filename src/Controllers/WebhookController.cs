@@ -36,7 +36,9 @@ namespace DordeVio.Controllers
             DordeVio.Integration.Managers.MeldeviaBusinessAppManager mng = new DordeVio.Integration.Managers.MeldeviaBusinessAppManager(logger, caching, Request, stgMng, businessAppId);
 
             // Call the SendOriginalCalendarInvite in a separate thread so call the global webhooks timeout
-            System.Threading.Tasks.Task taskForCalendarInvite = new System.Threading.Tasks.Task(() => mng.SendOriginalCalendarInvite(args, Request));
+            // The request's context goes along, so the settings file can still be mapped there.
+            var context = System.Web.HttpContext.Current;
+            System.Threading.Tasks.Task taskForCalendarInvite = new System.Threading.Tasks.Task(() => { System.Web.HttpContext.Current = context; mng.SendOriginalCalendarInvite(args, Request); });
             taskForCalendarInvite.Start();
 
         }
