@@ -4,5 +4,9 @@
 set -euo pipefail
 source "$(dirname "$0")/services.sh"
 start_services "$ROOT/stubs/seed.json" "$ROOT/.run/app.log"
+# The SharePoint stand-in holds the sites the seed names: like real sites, their folders must exist.
+for url in $(grep -o 'https://[a-z0-9.-]*\.sharepoint\.com[^"]*' "$ROOT/stubs/seed.json" | sort -u); do
+    mkdir -p "$SHAREPOINT_STANDIN_ROOT/${url#https://}"
+done
 echo "http://127.0.0.1:8080"
 wait
