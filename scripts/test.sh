@@ -18,13 +18,17 @@ trap restore EXIT
 dotnet build tests/DordeVio.Tests/DordeVio.Tests.csproj -nologo -v q -o .run/tests
 set +e
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
-mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" .run/tests/DordeVio.Tests.dll -noshadow -parallel none 2>&1 | tee .run/tests.out
-summary=$(grep -E "Total: [0-9]+" .run/tests.out | tail -1)
-total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<< "$summary")
-failed=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<< "$summary")
-errors=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<< "$summary")
-skipped=$(sed -E 's/.*Skipped: ([0-9]+).*/\1/' <<< "$summary")
-failed=$(( ${failed:-0} + ${errors:-1} ))
-passed=$(( ${total:-0} - failed - ${skipped:-0} ))
+xunit() { mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" .run/tests/DordeVio.Tests.dll -noshadow -parallel none "$@" 2>&1; }
+# AzureADTests read appSettings, which Mono's WebConfigurationManager no longer gives in xunit's
+# app domain once another test has touched HttpRuntime: they run on their own first.
+xunit -class DordeVio.Tests.AzureADTests > .run/tests.out; first=$?
+xunit -noclass DordeVio.Tests.AzureADTests >> .run/tests.out; second=$?
+cat .run/tests.out
+sum() { grep -oE "$1: [0-9]+" .run/tests.out | awk '{ n += $2 } END { print n + 0 }'; }
+total=$(sum Total)
+failed=$(( $(sum Failed) + $(sum Errors) ))
+passed=$(( total - failed - $(sum Skipped) ))
+# A runner that failed without counting a failure (it crashed, say) still fails the run.
+if [ "$failed" -eq 0 ] && [ $(( first + second )) -ne 0 ]; then failed=1; fi
 echo "$passed passed, $failed failed"
-[ "$failed" -eq 0 ] && [ "${total:-0}" -gt 0 ]
+[ "$failed" -eq 0 ] && [ "$total" -gt 0 ]

@@ -8,13 +8,14 @@ namespace DordeVio.Tests
 {
     /// <summary>
     /// AzureADManager through AzureADService against the Azure AD Graph stand-in (tests/seed.json).
+    /// scripts/test.sh runs this class on its own: under Mono, once a test has touched HttpRuntime,
+    /// WebConfigurationManager reads no appSettings in xunit's app domain.
     /// </summary>
     public class AzureADTests
     {
         private static readonly Guid annId = new Guid("a0a0a0a0-0000-0000-0000-000000000001");
         private static readonly Guid courseAdminsId = new Guid("9a000000-0000-0000-0000-000000000001");
-        // Built once: under Mono a second thread of the test run reads no appSettings.
-        private static readonly AzureADManager manager = new AzureADManager(LoggerManager.Instance, new MemoryCache("AzureADTests_"));
+        private readonly AzureADManager manager = new AzureADManager(LoggerManager.Instance, new NullCache("AzureADTests_"));
 
         [Fact]
         public void UsersAreMappedFromTheDirectory()

@@ -91,6 +91,7 @@ namespace DordeVio.Tests
             Assert.Equal("Ann", (string)byLogin["CurrrentUser"]["DisplayName"]);
             Assert.Equal(App.CoursesUrl, (string)byLogin["SPHostUrl"]);
             Assert.True((bool)byLogin["ModuleSettings"]["enableServerSideCache"]);
+            Assert.Contains(App.Get<JArray>("api/administration/getcacheinfo"), i => (string)i["Key"] == "settings_currentuser:ann@contoso.example");
 
             var byToken = App.Get<JObject>($"api/wcmStartersettings/DordeVio?{App.Query()}&LoginName=undefined", "bob-token");
             Assert.Equal("bob@contoso.example", (string)byToken["CurrrentUser"]["LoginName"]);

@@ -29,10 +29,11 @@ namespace DordeVio.Tests
         {
             App.SaveIntegration();
             var participants = new[] { new { PrincipalID = 11, LoginName = "ann@contoso.example" }, new { PrincipalID = 13, LoginName = "nobody@contoso.example" } };
+            var webId = (Guid)App.State()["meldevia"]["sites"].Single(s => (int)s["id"] == 101)["sharePointWebId"];
             post("courseManagementmailsending", new { ActionType = "Signup", SiteId = 101, ParticipantsToNotify = participants });
 
-            App.WaitFor(() => App.State()["calendarSends"].Count(c => (string)c["courseId"] == "d1000000-0000-0000-0000-000000000101") == 2, "two invitations");
-            var sends = App.State()["calendarSends"].Where(c => (string)c["courseId"] == "d1000000-0000-0000-0000-000000000101").ToList();
+            App.WaitFor(() => App.State()["calendarSends"].Count(c => (Guid)c["courseId"] == webId) == 2, "two invitations");
+            var sends = App.State()["calendarSends"].Where(c => (Guid)c["courseId"] == webId).ToList();
             Assert.All(sends, c => Assert.Equal("invitation", (string)c["kind"]));
             Assert.Equal("/Sider/course.aspx?course=", (string)sends[0]["detailsPageUrl"]);
             App.WaitForLog("Could not send original signup invite for siteID:101 for user:nobody@contoso.example");
