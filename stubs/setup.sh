@@ -12,10 +12,11 @@ HOSTS_LINE="127.0.0.1 ${NAMES[*]}"
 mkdir -p "$DIR"
 cd "$DIR"
 
-# Local CA, made once.
+# Local CA, made once. Its name is unique, so CAs of other checkouts that are still trusted
+# cannot be taken for it when a chain is built by issuer name.
 if [ ! -s ca.key ] || [ ! -s ca.crt ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -sha256 -days 3650 \
-    -subj "/CN=DordeVio stand-in CA" \
+    -subj "/CN=DordeVio stand-in CA $(date +%s)-$RANDOM" \
     -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign,cRLSign" \
     -keyout ca.key -out ca.crt 2>/dev/null
   rm -f standin.crt
