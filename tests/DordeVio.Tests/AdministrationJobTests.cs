@@ -125,7 +125,7 @@ namespace DordeVio.Tests
         public void ErrorOfAProcessIsItsErrorMessage()
         {
             var processId = Guid.NewGuid();
-            App.Send(HttpMethod.Get, $"api/administration/logoperation/{processId}", expected: HttpStatusCode.NoContent);
+            App.Send(HttpMethod.Post, $"api/administration/install/{processId}?{App.Query("https://contoso.sharepoint.com/sites/missing")}", "", expected: HttpStatusCode.InternalServerError);
             Assert.Equal("", App.Get<string>($"api/administration/error/{processId}"));
             Assert.Equal("", App.Get<string>("api/administration/error/not-a-guid"));
         }
