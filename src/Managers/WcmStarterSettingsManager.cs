@@ -235,7 +235,7 @@ namespace DordeVio.Managers
                 if (user == null)
                 {
                     var site = new MeldeviaSite(new MeldeviaService(this.logger, request));
-                    string searchFor = this.getLastPartOfSpLoginName(currentLoginName, "\\");
+                    string searchFor = Utils.GetLastPartOfSpLoginName(currentLoginName, "\\");
                     var principals = site.SearchPrincipals(searchFor);
                     foreach (var principal in principals)
                     {
@@ -267,17 +267,6 @@ namespace DordeVio.Managers
             }
 
             return currentLoginName;
-        }
-
-        private string getLastPartOfSpLoginName(string fullLoginName, string delimiter = "|")
-        {
-            string searchFor = fullLoginName;
-            var parts = fullLoginName.Split(new[] { delimiter }, StringSplitOptions.RemoveEmptyEntries);
-            if (parts.Length > 1)
-            {
-                searchFor = parts[parts.Length - 1];
-            }
-            return searchFor;
         }
 
         private JToken removeFromCacheAndSaveSettings(JToken settings)

@@ -64,9 +64,15 @@ namespace DordeVio.MeldeviaServices
         /// <summary>
         /// "i:0#.f|membership|ann@contoso.example" gives "ann@contoso.example".
         /// </summary>
-        public static string GetLastPartOfSpLoginName(string loginName)
+        public static string GetLastPartOfSpLoginName(string fullLoginName, string delimiter = "|")
         {
-            return loginName.Split('|').Last();
+            string searchFor = fullLoginName;
+            var parts = fullLoginName.Split(new[] { delimiter }, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length > 1)
+            {
+                searchFor = parts[parts.Length - 1];
+            }
+            return searchFor;
         }
     }
 }
