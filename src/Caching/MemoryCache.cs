@@ -57,7 +57,7 @@ namespace DordeVio.Caching
             sKey = getUserCacheKey(request, sKey);
 
             if (!string.IsNullOrEmpty(sKey))
-                AddToCache<T>(sKey, value, CacheDuration.Medium);
+                AddToCache<T>(sKey, value, cacheDuration);
         }
 
         public T GetFromUserCache<T>(HttpRequestMessage request, string sKey)
@@ -267,7 +267,7 @@ namespace DordeVio.Caching
 
                 if (HttpRuntime.Cache[cacheKey] != null)
                 {
-                    HttpRuntime.Cache[cacheKey] = value;
+                    HttpRuntime.Cache.Insert(cacheKey, value, null, System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromMinutes((int)cacheDuration), System.Web.Caching.CacheItemPriority.AboveNormal, null);
                 }
                 else
                 {

@@ -89,7 +89,7 @@ namespace DordeVio.Controllers
                 var path = HostingEnvironment.MapPath(fileUrl);
                 if (!System.IO.File.Exists(path))
                 {
-                    System.IO.File.Create(path);
+                    System.IO.File.WriteAllText(path, "{}");
                 }
 
                 var text = System.IO.File.ReadAllText(path);
@@ -108,23 +108,27 @@ namespace DordeVio.Controllers
 
             try
             {
-                const string fileUrl = "~/App_Data/Settings/Settings.json";
-                var path = HostingEnvironment.MapPath(fileUrl);
-                if (!System.IO.File.Exists(path))
+                lock (WcmStarterSettingsManager.syncLock)
                 {
-                    System.IO.File.Create(path);
+                    const string fileUrl = "~/App_Data/Settings/Settings.json";
+                    var path = HostingEnvironment.MapPath(fileUrl);
+                    if (!System.IO.File.Exists(path))
+                    {
+                        System.IO.File.WriteAllText(path, "{}");
+                    }
+
+                    var text = System.IO.File.ReadAllText(path);
+                    var json = JObject.Parse(text);
+                    json["AppMenuBuilder"] = settings;
+
+                    System.IO.File.WriteAllText(path, json.ToString());
+
+                    done = true;
                 }
-
-                var text = System.IO.File.ReadAllText(path);
-                var json = JObject.Parse(text);
-                json["AppMenuBuilder"] = settings;
-
-                System.IO.File.WriteAllText(path, json.ToString());
-
-                done = true;
             }
-            catch (Exception)
+            catch (Exception x)
             {
+                logger.Error("Could not save settings", x);
             }
             return done;
         }

@@ -31,14 +31,17 @@ namespace DordeVio.Managers {
 
         public void SaveSettings(JToken settings)
         {
-            string file = getSettingsPath();
-            JObject jsonObj = JObject.Parse(File.ReadAllText(file));
-            // Replaces only this module's section; other modules' settings in the shared file are
-            // kept.
-            jsonObj[module] = settings;
-            // Read-modify-write with no lock, so concurrent saves can overwrite each other's
-            // changes.
-            File.WriteAllText(file, jsonObj.ToString());
+            // Read-modify-write under the lock of the other saves of the shared file, so concurrent
+            // saves don't overwrite each other's changes.
+            lock (WcmStarterSettingsManager.syncLock)
+            {
+                string file = getSettingsPath();
+                JObject jsonObj = JObject.Parse(File.ReadAllText(file));
+                // Replaces only this module's section; other modules' settings in the shared file are
+                // kept.
+                jsonObj[module] = settings;
+                File.WriteAllText(file, jsonObj.ToString());
+            }
         }
         
         public JToken GetSettings()

@@ -19,13 +19,13 @@ namespace DordeVio.Managers
 {
     public class WcmStarterSettingsManager
     {
-        private readonly string cacheKey = $"Settings_{WcmStarterSettingsManager.DefaultModuleName}";
+        private readonly string cacheKey = "Settings_";
         private readonly string userCacheKey = "Settings_CurrentUser";
 
         private readonly ILogger logger = LoggerManager.Instance;
         private readonly ICache caching = CacheManager.Instance;
 
-        private static readonly Object syncLock = new Object();
+        internal static readonly Object syncLock = new Object();
         private static readonly Object dataSyncLock = new Object();
 
         // This is the object to be use from the client
@@ -43,7 +43,7 @@ namespace DordeVio.Managers
         public JToken GetModuleSettings(string module = DefaultModuleName)
         {
             CacheDuration duration = CacheDuration.Medium;
-            JToken settings = caching.GetFromCache<JToken>(cacheKey);
+            JToken settings = caching.GetFromCache<JToken>(cacheKey + module);
             if (settings == null)
             {
                 settings = getSettingsFromFile(module);
@@ -52,7 +52,7 @@ namespace DordeVio.Managers
                 if (!settingsObject.EnableServerSideCache)
                 {
                     duration = CacheDuration.VeryShort;
-                    caching.ForceAddToCache(cacheKey, settings, duration);
+                    caching.ForceAddToCache(cacheKey + module, settings, duration);
                 }
                 else
                 {
@@ -61,11 +61,11 @@ namespace DordeVio.Managers
                         caching.ResetCache(this.logger);
                         duration = CacheDuration.VeryShort;
                     }
-                    caching.ForceAddToCache(cacheKey, settings, duration);
+                    caching.ForceAddToCache(cacheKey + module, settings, duration);
                 }
             }
 
-            settings = removeFromCacheAndSaveSettings(settings);
+            settings = removeFromCacheAndSaveSettings(settings, module);
 
             return settings;
         }
@@ -101,7 +101,7 @@ namespace DordeVio.Managers
                     var path = HostingEnvironment.MapPath(fileUrl);
                     if (!System.IO.File.Exists(path))
                     {
-                        System.IO.File.Create(path);
+                        System.IO.File.WriteAllText(path, "{}");
                     }
 
                     var text = System.IO.File.ReadAllText(path);
@@ -115,7 +115,7 @@ namespace DordeVio.Managers
 
                     System.IO.File.WriteAllText(path, json.ToString());
 
-                    caching.RemoveFromCache(logger, cacheKey, false);
+                    caching.RemoveFromCache(logger, cacheKey + module, false);
 
                     done = true;
                 }
@@ -132,6 +132,7 @@ namespace DordeVio.Managers
         public bool SaveModuleData(string module, JToken data, string fileName)
         {
             bool done = false;
+            string cacheKey = $"moduledata:{fileName}";
             try
             {
                 if (!fileName.Contains("/"))
@@ -143,6 +144,7 @@ namespace DordeVio.Managers
                     var path = HostingEnvironment.MapPath(fileName);
 
                     System.IO.File.WriteAllText(path, data.ToString());
+                    caching.RemoveFromCache(logger, cacheKey, false);
 
                     done = true;
                 }
@@ -269,7 +271,7 @@ namespace DordeVio.Managers
             return currentLoginName;
         }
 
-        private JToken removeFromCacheAndSaveSettings(JToken settings)
+        private JToken removeFromCacheAndSaveSettings(JToken settings, string module)
         {
             var result = settings;
             var settingsObject = getModuleSettingsObject(settings);
@@ -280,7 +282,7 @@ namespace DordeVio.Managers
                     caching.RemoveFromCache(logger, cacheKey, false);
                 }
                 settingsObject.RemoveFromCache = new List<string>();
-                SaveModuleSettings(settingsObject, WcmStarterSettingsManager.DefaultModuleName);
+                SaveModuleSettings(settingsObject, module);
                 result = moduleSettingsToJToken(settingsObject);
             }
 
@@ -293,7 +295,7 @@ namespace DordeVio.Managers
             var path = HostingEnvironment.MapPath(fileUrl);
             if (!System.IO.File.Exists(path))
             {
-                System.IO.File.Create(path);
+                System.IO.File.WriteAllText(path, "{}");
             }
 
             var text = System.IO.File.ReadAllText(path);
@@ -330,7 +332,7 @@ namespace DordeVio.Managers
 
         private ModuleSettings getModuleSettingsObject(JToken jToken)
         {
-            return jToken.ToObject<ModuleSettings>();
+            return jToken?.ToObject<ModuleSettings>() ?? new ModuleSettings();
         }
 
         public JToken moduleSettingsToJToken(ModuleSettings settings)
@@ -349,7 +351,7 @@ namespace DordeVio.Managers
 
         public SitesWithIntegration GetSiteWithIntegration(int instanceId, string module = DefaultModuleName)
         {
-            var settings = GetModuleSettingsObject("DordeVio");
+            var settings = GetModuleSettingsObject(module);
             foreach (var site in settings.SitesWithIntegration)
             {
                 if (site.InstanceId == instanceId)

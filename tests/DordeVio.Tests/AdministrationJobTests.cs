@@ -75,6 +75,12 @@ namespace DordeVio.Tests
         {
             Assert.Equal("true", App.Send(HttpMethod.Post, "api/administration/SaveSettings", new { items = new[] { "Home", "News" } }));
             Assert.Equal("News", (string)App.Settings()["AppMenuBuilder"]["items"][1]);
+
+            App.WithoutSettingsFile(() =>
+            {
+                Assert.Equal("true", App.Send(HttpMethod.Post, "api/administration/SaveSettings", new { items = new[] { "Home" } }));
+                Assert.Equal("Home", (string)App.Settings()["AppMenuBuilder"]["items"][0]);
+            });
         }
 
         [Fact]
@@ -85,6 +91,7 @@ namespace DordeVio.Tests
             File.WriteAllText(Path.Combine(App.Root, "src/App_Data/Settings/Settings.json"), settings.ToString());
 
             Assert.Equal("People", (string)App.Get<JObject>("api/administration/GetSettings")["items"][0]);
+            App.WithoutSettingsFile(() => Assert.Null(App.Get<JObject>("api/administration/GetSettings")));
         }
 
         [Fact]

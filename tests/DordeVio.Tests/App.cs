@@ -95,6 +95,27 @@ namespace DordeVio.Tests
         }
 
         /// <summary>
+        /// Runs the calls with the settings file missing, then puts the file back, each time
+        /// dropping the cached settings.
+        /// </summary>
+        public static void WithoutSettingsFile(Action calls)
+        {
+            var path = Path.Combine(Root, "src/App_Data/Settings/Settings.json");
+            var saved = File.ReadAllText(path);
+            File.Delete(path);
+            Send(HttpMethod.Get, "api/administration/deletecacheitem?key=settings_dordevio");
+            try
+            {
+                calls();
+            }
+            finally
+            {
+                File.WriteAllText(path, saved);
+                Send(HttpMethod.Get, "api/administration/deletecacheitem?key=settings_dordevio");
+            }
+        }
+
+        /// <summary>
         /// Saves module settings that integrate the course-management instance 7, through the app.
         /// </summary>
         public static void SaveIntegration()

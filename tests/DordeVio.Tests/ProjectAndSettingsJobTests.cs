@@ -95,6 +95,10 @@ namespace DordeVio.Tests
 
             var byToken = App.Get<JObject>($"api/wcmStartersettings/DordeVio?{App.Query()}&LoginName=undefined", "bob-token");
             Assert.Equal("bob@contoso.example", (string)byToken["CurrrentUser"]["LoginName"]);
+
+            App.Send(HttpMethod.Post, $"api/wcmStartersettings/Other?{App.Query()}", new { enableServerSideCache = false });
+            Assert.True((bool)App.Get<JObject>($"api/wcmStartersettings/DordeVio?{App.Query()}")["ModuleSettings"]["enableServerSideCache"]);
+            Assert.False((bool)App.Get<JObject>($"api/wcmStartersettings/Other?{App.Query()}")["ModuleSettings"]["enableServerSideCache"]);
         }
 
         [Fact]
@@ -104,6 +108,13 @@ namespace DordeVio.Tests
             var settings = App.Settings()["DordeVio"];
             Assert.Equal(7, (int)settings["sitesWithIntegration"][0]["instanceId"]);
             Assert.Equal("W365CM_TypeDescription", (string)settings["sitesWithIntegration"][0]["categoryMetaDateName"]);
+
+            App.WithoutSettingsFile(() =>
+            {
+                Assert.Equal(JTokenType.Null, App.Get<JObject>($"api/wcmStartersettings/DordeVio?{App.Query()}")["ModuleSettings"].Type);
+                App.SaveIntegration();
+                Assert.Equal(7, (int)App.Settings()["DordeVio"]["sitesWithIntegration"][0]["instanceId"]);
+            });
         }
 
         [Fact]
@@ -112,6 +123,7 @@ namespace DordeVio.Tests
             var response = App.Respond(HttpMethod.Get, "api/wcmStartersettings/DordeVio/lastreset");
             Assert.Equal(TimeSpan.FromMinutes(15), response.Headers.CacheControl.MaxAge);
             Assert.Equal((DateTimeOffset)App.Settings()["DordeVio"]["cacheResetAt"], App.Get<DateTimeOffset>("api/wcmStartersettings/DordeVio/lastreset"));
+            Assert.Equal(default(DateTimeOffset), App.Get<DateTimeOffset>("api/wcmStartersettings/Unsaved/lastreset"));
         }
 
         [Fact]
