@@ -47,7 +47,7 @@ namespace DordeVio.Controllers
         {
             if (meldeviaProjectID == 0)
             {
-                meldeviaProjectID = 206; // TestMeldeviaProject
+                throw new HttpResponseException(System.Net.HttpStatusCode.BadRequest);
             }
 
             stgMng.GetModuleSettingsObject("DordeVio");

@@ -219,9 +219,9 @@ namespace DordeVio.Managers
             }
 
 
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                Console.WriteLine(ex.ToString());
             }
         }
 

@@ -294,7 +294,7 @@ namespace DordeVio.Managers
                             <Query>
                                 <Where>
                                   <Eq>
-                                     <FieldRef Name='wcms_course_id' />
+                                     <FieldRef Name='{idField}' />
                                      <Value Type='Text'>{System.Security.SecurityElement.Escape(courseid)}</Value>
                                   </Eq>
                                </Where>                                
@@ -310,7 +310,7 @@ namespace DordeVio.Managers
 
             if (!string.IsNullOrWhiteSpace(nameField))
             {
-                CAMLQuery += $@"                         <FieldRef Name='wcms_course_name' />";
+                CAMLQuery += $@"                         <FieldRef Name='{nameField}' />";
             }
             CAMLQuery +=
                 $@"        <FieldRef Name='{SPListManager.SpFields.Id}' />

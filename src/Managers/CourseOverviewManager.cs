@@ -135,9 +135,9 @@ namespace DordeVio.Managers
             }
 
             var result = new List<CourseOverviewItem>();
-            // Unfiltered shortcut: the Admin view with status All returns the cached list itself,
-            // so callers must not modify it or they alter the cache for everyone.
-            if (byStatus != CourseOverviewItem.ItemStatus.All || byView != CourseOverviewView.Admin)
+            // Unfiltered shortcut: the Admin view with status All and no dates returns the cached
+            // list itself, so callers must not modify it or they alter the cache for everyone.
+            if (byStatus != CourseOverviewItem.ItemStatus.All || byView != CourseOverviewView.Admin || startDate.HasValue || endDate.HasValue)
             {
                 foreach (var item in courseOverviewItems)
                 {

@@ -140,7 +140,10 @@ namespace DordeVio.Managers
                 if (initListUrl(listUrl, out string webUrl, out string listRelativeUrl))
                 {
                     listId = getListIdByUrl(logger, clientContext.Web, listRelativeUrl, webUrl);
-                    caching.AddToCache(cacheKey, listId.ToString(), CacheDuration.VeryLong);
+                    if (listId != Guid.Empty)
+                    {
+                        caching.AddToCache(cacheKey, listId.ToString(), CacheDuration.VeryLong);
+                    }
                 }
             }
 

@@ -57,6 +57,10 @@ namespace DordeVio.Tests
             Assert.Equal("{\"name\":\"BussinessApp\",\"value\":1}", JsonConvert.SerializeObject(PermissionTargetType.BussinessApp, converter));
             Assert.Equal(PermissionTargetType.BussinessApp, JsonConvert.DeserializeObject<PermissionTargetType>("{\"name\":\"x\",\"value\":1}", converter));
             Assert.Equal(default(PermissionTargetType), JsonConvert.DeserializeObject<PermissionTargetType>("{\"name\":\"x\"}", converter));
+
+            var byKey = JsonConvert.DeserializeObject<Dictionary<string, PermissionTargetType>>("{\"none\":null,\"set\":{\"value\":1}}", converter);
+            Assert.Equal(default(PermissionTargetType), byKey["none"]);
+            Assert.Equal(PermissionTargetType.BussinessApp, byKey["set"]);
         }
 
         [Fact]

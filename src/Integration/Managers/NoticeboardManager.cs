@@ -298,8 +298,8 @@ namespace DordeVio.Integration.Managers
             return nbService.GetChannelsV1().Channels.Results.FirstOrDefault(ch => ch.PermissionTarget.Equals(webId, StringComparison.OrdinalIgnoreCase));
         }
         /// <summary>
-        /// Only Id and LoginName are copied into the V1 DTO. Every principal is sent through the V1
-        /// calls, groups included.
+        /// As in AddPrincipalToSpChannel: users go through the V1 calls with a converted DTO;
+        /// groups go through the older calls with the original DTO.
         /// </summary>
         private void addReadAndWritePrincipalsToChannel(Integration.Objects.ChannelDtoV1 channel, System.Collections.Generic.List<DordeVio.MeldeviaServices.Objects.PrincipalDto> readPrincipals, System.Collections.Generic.List<DordeVio.MeldeviaServices.Objects.PrincipalDto> writePrincipals)
         {
@@ -310,8 +310,18 @@ namespace DordeVio.Integration.Managers
                 var readPrincipalDtoV1 = new PrincipalDtoV1();
                 readPrincipalDtoV1.Id = readPrincipal.PrincipalID;
                 readPrincipalDtoV1.LoginName = readPrincipal.LoginName;
+                readPrincipalDtoV1.DisplayName = readPrincipal.DisplayName;
+                readPrincipalDtoV1.GroupId = readPrincipal.GroupId;
+                readPrincipalDtoV1.Type = readPrincipal.Type;
 
-                nbService.AddReadPrincipalToChannelV1(channel.Id, readPrincipalDtoV1);
+                if (readPrincipal.Type != PrincipalType.Group)
+                {
+                    nbService.AddReadPrincipalToChannelV1(channel.Id, readPrincipalDtoV1);
+                }
+                else
+                {
+                    nbService.AddReadPrincipalToChannel(channel.Id, readPrincipal);
+                }
                 principalsString.AppendLine(readPrincipal.LoginName);
             }
 
@@ -321,8 +331,18 @@ namespace DordeVio.Integration.Managers
                 var writePrincipalDtoV1 = new PrincipalDtoV1();
                 writePrincipalDtoV1.Id = writePrincipal.PrincipalID;
                 writePrincipalDtoV1.LoginName = writePrincipal.LoginName;
+                writePrincipalDtoV1.DisplayName = writePrincipal.DisplayName;
+                writePrincipalDtoV1.GroupId = writePrincipal.GroupId;
+                writePrincipalDtoV1.Type = writePrincipal.Type;
 
-                nbService.AddWritePrincipalToChannelV1(channel.Id, writePrincipalDtoV1);
+                if (writePrincipal.Type != PrincipalType.Group)
+                {
+                    nbService.AddWritePrincipalToChannelV1(channel.Id, writePrincipalDtoV1);
+                }
+                else
+                {
+                    nbService.AddWritePrincipalToChannel(channel.Id, writePrincipal);
+                }
                 principalsString.AppendLine(writePrincipal.LoginName);
             }
             logger.Info(principalsString.ToString());

@@ -69,6 +69,7 @@ namespace DordeVio.Integration.Objects
             BreakRightsInheritance = source.BreakRightsInheritance;
             CanContainItems = source.CanContainItems;
             ParentId = source.ParentId;
+            InheritedParentId = source.InheritedParentId;
             CanOnlyEditItsOwn = source.CanOnlyEditItsOwn;
             IsExternal = source.IsExternal;
             PermissionTarget = source.PermissionTarget;

@@ -31,8 +31,8 @@ namespace DordeVio.Integration.Objects
             object val = null;
 
             // Consumes tokens up to the closing brace so the reader is left after this object; a
-            // null token ends the read at once.
-            while (reader.Read())
+            // null value, or a null token inside it, ends the read at once.
+            while (reader.TokenType != JsonToken.Null && reader.Read())
             {
                 if (reader.TokenType == JsonToken.EndObject || reader.TokenType == JsonToken.Null)
                     break;
