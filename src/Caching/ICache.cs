@@ -57,7 +57,7 @@ namespace DordeVio.Caching
         /// <typeparam name="T">The type.</typeparam>
         /// <param name="sKey">The s Key.</param>
         /// <param name="value">The value.</param>
-        /// <param name="cacheDuration">The cache luration</param>
+        /// <param name="cacheDuration">The cache duration</param>
         void AddToCache<T>(string sKey, T value, CacheDuration cacheDuration = CacheDuration.Medium);
 
         /// <summary>
@@ -66,7 +66,7 @@ namespace DordeVio.Caching
         /// <typeparam name="T">The type.</typeparam>
         /// <param name="sKey">The s Key.</param>
         /// <param name="value">The value.</param>
-        /// <param name="cacheDuration">The cache luration</param>
+        /// <param name="cacheDuration">The cache duration</param>
         void AddOrUpdateCache<T>(string sKey, T value, CacheDuration cacheDuration = CacheDuration.Medium);
 
         /// <summary>
@@ -124,7 +124,7 @@ namespace DordeVio.Caching
         /// </summary>
         /// <typeparam name="T">The type.</typeparam>
         /// <param name="key">The key.</param>
-        /// <param name="cacheDuration">The cache luration</param>
+        /// <param name="cacheDuration">The cache duration</param>
         void UpdateExpirationTime<T>(string key, CacheDuration cacheDuration);
 
         /// <summary>

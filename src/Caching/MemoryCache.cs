@@ -227,14 +227,14 @@ namespace DordeVio.Caching
             return enableCache;
         }
 
-        void addToCache<T>(string sKey, T value, CacheDuration cacheDuration, bool addRegardelessOfSettings)
+        void addToCache<T>(string sKey, T value, CacheDuration cacheDuration, bool addRegardlessOfSettings)
         {
             if (cacheDuration == CacheDuration.None)
                 return;
 
             bool enableCache = true;
 
-            if (!addRegardelessOfSettings)
+            if (!addRegardlessOfSettings)
                 enableCache = isCacheEnabled();
 
             if (enableCache && !string.IsNullOrEmpty(sKey) && value != null)
@@ -251,14 +251,14 @@ namespace DordeVio.Caching
             }
         }
 
-        void addOrUpdateCache<T>(string sKey, T value, CacheDuration cacheDuration, bool addRegardelessOfSettings)
+        void addOrUpdateCache<T>(string sKey, T value, CacheDuration cacheDuration, bool addRegardlessOfSettings)
         {
             if (cacheDuration == CacheDuration.None)
                 return;
 
             bool enableCache = true;
 
-            if (!addRegardelessOfSettings)
+            if (!addRegardlessOfSettings)
                 enableCache = isCacheEnabled();
 
             if (enableCache && !string.IsNullOrEmpty(sKey) && value != null)

@@ -41,12 +41,12 @@ namespace DordeVio.Controllers
         public async Task<JsonResult<List<PhoneBookPerson>>> GetSuggestedPeople([FromUri]string userPrincipalName)
         {
             
-            string accessoken = await GetGraphToken();
+            string accessToken = await GetGraphToken();
 
             using (var client = new HttpClient())
             {
                 client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", accessoken);
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("bearer", accessToken);
 
                 var query = $"v1.0/users/{userPrincipalName}/people" +
                     "?$filter=personType/class eq 'Person' and personType/subclass eq 'OrganizationUser'" +

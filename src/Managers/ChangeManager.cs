@@ -232,7 +232,7 @@ namespace DordeVio.Managers
         public static void UpdateLastChangeToken(Guid id, string lastChangeTokenValue)
         {
           
-            CloudTable table = GetorCreateTable();
+            CloudTable table = GetOrCreateTable();
 
             TableOperation retrieveOperation = TableOperation.Retrieve<CustomerEntity>(
                 Convert.ToString(id), "tokenchanges");
@@ -273,7 +273,7 @@ namespace DordeVio.Managers
         /// </summary>
         public static void DeleteWebHookChangeToken(string id)
         {
-            CloudTable table = GetorCreateTable();
+            CloudTable table = GetOrCreateTable();
 
             TableOperation retrieveOperation = TableOperation.Retrieve<CustomerEntity>(id, "tokenchanges");
             TableResult retrievedResult = table.Execute(retrieveOperation);
@@ -299,7 +299,7 @@ namespace DordeVio.Managers
         {
             
 
-            CloudTable table = GetorCreateTable();
+            CloudTable table = GetOrCreateTable();
 
             TableQuery<CustomerEntity> tableQuery = new TableQuery<CustomerEntity>()
                 .Where(TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, Convert.ToString(id)))
@@ -323,10 +323,10 @@ namespace DordeVio.Managers
         /// <summary>
         /// Reads the connection string on every call and creates the table on first use.
         /// </summary>
-        public static CloudTable GetorCreateTable()
+        public static CloudTable GetOrCreateTable()
         {
-            string storageconnectionstring = System.Configuration.ConfigurationManager.AppSettings.Get("StorageConnectionString");
-            CloudStorageAccount storageAccount = CloudStorageAccount.Parse(storageconnectionstring);
+            string storageConnectionString = System.Configuration.ConfigurationManager.AppSettings.Get("StorageConnectionString");
+            CloudStorageAccount storageAccount = CloudStorageAccount.Parse(storageConnectionString);
 
             CloudTableClient tableClient = storageAccount.CreateCloudTableClient();
 

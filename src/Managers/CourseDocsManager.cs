@@ -166,7 +166,7 @@ namespace DordeVio.Managers
 
         private List<CourseDocument> getDocumentsCAML(SitesWithIntegration cmSite, string courseid, int rowLimit)
         {
-            string camlQuery = builCamlQuery(courseid, rowLimit, cmSite.CourseDocIdFieldName, cmSite.CourseDocNameFieldName);
+            string camlQuery = buildCamlQuery(courseid, rowLimit, cmSite.CourseDocIdFieldName, cmSite.CourseDocNameFieldName);
 
             var result = new List<CourseDocument>();
             SPListManager listmgr = new SPListManager();
@@ -174,11 +174,11 @@ namespace DordeVio.Managers
             using (ClientContext clientContext = new MeldeviaServices.MeldeviaClientContextFactory().GetClientContext(spHostUrl, new MeldeviaServices.MeldeviaSharePointAccess(request)))
             {
 
-                var coedrs = listmgr.GetItems(clientContext, listUrl, camlQuery);
+                var items = listmgr.GetItems(clientContext, listUrl, camlQuery);
 
-                if (coedrs != null)
+                if (items != null)
                 {
-                    foreach (var i in coedrs)
+                    foreach (var i in items)
                     {
                         CourseDocument doc = new CourseDocument();
                         doc.FillFromRow(i);
@@ -288,7 +288,7 @@ namespace DordeVio.Managers
             return docs;
         }
 
-        string builCamlQuery(string courseid, int rowLimit, string idField, string nameField)
+        string buildCamlQuery(string courseid, int rowLimit, string idField, string nameField)
         {
             string CAMLQuery = $@"<View Scope='RecursiveAll'>
                             <Query>

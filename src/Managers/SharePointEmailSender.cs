@@ -10,11 +10,11 @@ using DordeVio.MeldeviaServices;
 
 namespace DordeVio.Managers
 {
-    public class SharepointEmailSender
+    public class SharePointEmailSender
     {
         private readonly string tenantSiteUrl;
 
-        public SharepointEmailSender()
+        public SharePointEmailSender()
         {
             tenantSiteUrl = WebConfigurationManager.AppSettings.Get("TenantSiteUrl");
         }

@@ -222,7 +222,7 @@ namespace DordeVio.Integration.Services
         {
             var userToken = "";
             if (asAdmin)
-                userToken = ctxMng.GetMeldeviaProjectdAdminAccessToken("");
+                userToken = ctxMng.GetMeldeviaProjectAdminAccessToken("");
 
             return userToken;
         }

@@ -183,7 +183,7 @@ namespace DordeVio.Integration.Services
         private string getWPUserToken(bool asAdmin)
         {
             if (asAdmin)
-                return ctxMng.GetMeldeviaProjectdAdminAccessToken("");
+                return ctxMng.GetMeldeviaProjectAdminAccessToken("");
 
             return "";
         }

@@ -51,7 +51,7 @@ namespace DordeVio.MeldeviaServices.Domain
             return GetAccessToken(accountInfo.UserName, accountInfo.Password, siteUrl);
         }
 
-        public string GetMeldeviaProjectdAdminAccessToken(string siteUrl = "")
+        public string GetMeldeviaProjectAdminAccessToken(string siteUrl = "")
         {
             var accountInfo = getUserNameAndPwd("MeldeviaCourseAdminUsername", "MeldeviaCourseAdminPassword");
 
