@@ -17,7 +17,7 @@ namespace DordeVio.Caching
             {
                 if (instance == null)
                 {
-                    string CacheKeyPrefix = string.Format("{0}_", "DordeVio");
+                    string cacheKeyPrefix = string.Format("{0}_", "DordeVio");
 
                     string cacheName = "MemoryCache";
                     string settingValue = WebConfigurationManager.AppSettings.Get("ICacheInstance");
@@ -26,12 +26,12 @@ namespace DordeVio.Caching
                         cacheName = settingValue;
 
                     if (cacheName.Equals("MemoryCache", StringComparison.OrdinalIgnoreCase))
-                        instance = new MemoryCache(CacheKeyPrefix);
+                        instance = new MemoryCache(cacheKeyPrefix);
                     else if (cacheName.Equals("NullCache", StringComparison.OrdinalIgnoreCase))
-                        instance = new NullCache(CacheKeyPrefix);
+                        instance = new NullCache(cacheKeyPrefix);
 
                     if (instance == null)
-                        instance = new MemoryCache(CacheKeyPrefix);
+                        instance = new MemoryCache(cacheKeyPrefix);
                 }
 
                 return instance;

@@ -89,12 +89,12 @@ namespace DordeVio.Managers
                 ChangeToken lastChangeToken = null;
 
                 // Positions are stored per subscription, not per list.
-                string getLastTokenFromTable = GetLastChangeToken(new Guid(notification.SubscriptionId));
+                string lastTokenFromTable = GetLastChangeToken(new Guid(notification.SubscriptionId));
 
-                if (getLastTokenFromTable != null)
+                if (lastTokenFromTable != null)
                 {
                     lastChangeToken = new ChangeToken();
-                    lastChangeToken.StringValue = getLastTokenFromTable;
+                    lastChangeToken.StringValue = lastTokenFromTable;
                 }
 
                 bool done = false;

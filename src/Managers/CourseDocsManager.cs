@@ -25,7 +25,7 @@ namespace DordeVio.Managers
         private HttpRequestMessage request;
         private readonly SitesWithIntegration cmSite;
         private readonly string spHostUrl;
-        private readonly IADManager AdManager;
+        private readonly IADManager adManager;
 
         public CacheDuration UserCacheDuration => CacheDuration.Medium;
         private readonly CacheDuration cacheDuration = CacheDuration.VeryLong;
@@ -42,7 +42,7 @@ namespace DordeVio.Managers
             this.spHostUrl = MeldeviaServices.Utils.GetSPHostUrl(request);
             this.cmSite = this.stgMng.GetSiteWithIntegration(this.instanceId, CustomModuleId);
 
-            this.AdManager = new AzureADManager(logger, this.caching);
+            this.adManager = new AzureADManager(logger, this.caching);
         }
 
         public List<CourseDocument> GetCourseDocuments(string courseid)
@@ -131,7 +131,7 @@ namespace DordeVio.Managers
 
                 if (cmSite != null)
                 {
-                    var adminGr = AdManager.GetGroupWithUsers(cmSite.GetAdminADGroupName(), UserCacheDuration);
+                    var adminGr = adManager.GetGroupWithUsers(cmSite.GetAdminADGroupName(), UserCacheDuration);
                     if (adminGr != null)
                     {
                         user.IsAdmin = adminGr.Users.Any(u=>u.PrincipalName.Equals(loginName, StringComparison.OrdinalIgnoreCase));
@@ -142,11 +142,11 @@ namespace DordeVio.Managers
                     user.IsAdmin = false;
                 }
 
-                var aduser = AdManager.GetUser(loginName, UserCacheDuration);
+                var aduser = adManager.GetUser(loginName, UserCacheDuration);
 
                 if(aduser!=null)
                 {
-                    IEnumerable<UserDetails> dir = AdManager.GetDirectReports(aduser.Id, UserCacheDuration);
+                    IEnumerable<UserDetails> dir = adManager.GetDirectReports(aduser.Id, UserCacheDuration);
                     user.IsManager = dir != null && dir.Count() > 0;
                     user.DirectReports = dir?.Select(ud => ud.userPrincipalName).ToList();
                     user.Department = aduser.Department;
@@ -290,7 +290,7 @@ namespace DordeVio.Managers
 
         string buildCamlQuery(string courseid, int rowLimit, string idField, string nameField)
         {
-            string CAMLQuery = $@"<View Scope='RecursiveAll'>
+            string camlQuery = $@"<View Scope='RecursiveAll'>
                             <Query>
                                 <Where>
                                   <Eq>
@@ -310,9 +310,9 @@ namespace DordeVio.Managers
 
             if (!string.IsNullOrWhiteSpace(nameField))
             {
-                CAMLQuery += $@"                         <FieldRef Name='{nameField}' />";
+                camlQuery += $@"                         <FieldRef Name='{nameField}' />";
             }
-            CAMLQuery +=
+            camlQuery +=
                 $@"        <FieldRef Name='{SPListManager.SpFields.Id}' />
                                   <FieldRef Name='{SPListManager.SpFields.Created}' />
                                   <FieldRef Name='{SPListManager.SpFields.Author}' />
@@ -323,7 +323,7 @@ namespace DordeVio.Managers
                                 </ViewFields>
                             </View>";
 
-            return CAMLQuery;
+            return camlQuery;
         }
     }
 }

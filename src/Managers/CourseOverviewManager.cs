@@ -21,8 +21,8 @@ namespace DordeVio.Managers
         private readonly int instanceId;
         private readonly string userToken;
         private readonly WcmStarterSettingsManager stgMng;
-        private readonly MeldeviaBusinessAppService wpService;
-        private readonly IADManager AdManager;
+        private readonly MeldeviaBusinessAppService businessAppService;
+        private readonly IADManager adManager;
         private SiteResult _siteResult;
         private System.Net.Http.HttpRequestMessage request;
         private readonly SitesWithIntegration cmSite;
@@ -43,11 +43,11 @@ namespace DordeVio.Managers
 
             meldeviaService = new MeldeviaService(logger, request);
 
-            wpService = new MeldeviaBusinessAppService(logger, caching, meldeviaService);
+            businessAppService = new MeldeviaBusinessAppService(logger, caching, meldeviaService);
 
             cmSite = this.stgMng.GetSiteWithIntegration(this.instanceId, "DordeVio");
 
-            AdManager = new AzureADManager(logger, caching);
+            adManager = new AzureADManager(logger, caching);
         }
 
 
@@ -235,10 +235,10 @@ namespace DordeVio.Managers
                 courseOverviewItems.AddRange(getItem(cmSite, site, signedUpRole, CourseOverviewItem.ItemStatus.SignedUp, ref attendedPrincipalId));
             }
 
-            var attendingRole = site.Roles.FirstOrDefault((r) => r.InternalName.Equals(cancelledRoleName, StringComparison.OrdinalIgnoreCase));
-            if (attendingRole != null)
+            var cancelledRole = site.Roles.FirstOrDefault((r) => r.InternalName.Equals(cancelledRoleName, StringComparison.OrdinalIgnoreCase));
+            if (cancelledRole != null)
             {
-                courseOverviewItems.AddRange(getItem(cmSite, site, attendingRole, CourseOverviewItem.ItemStatus.Cancelled, ref attendedPrincipalId));
+                courseOverviewItems.AddRange(getItem(cmSite, site, cancelledRole, CourseOverviewItem.ItemStatus.Cancelled, ref attendedPrincipalId));
             }
             return courseOverviewItems;
         }
@@ -305,10 +305,10 @@ namespace DordeVio.Managers
                         // and aborts the whole cache build.
                         item.CourseEnddate = DateTimeOffset.Parse(enddateMetaData.Value.ToString());
                     }
-                    var enddateCategory = site.Metadata.FirstOrDefault(m => m.Name.Equals(categoryMetaDateName, StringComparison.OrdinalIgnoreCase));
-                    if (enddateCategory != null && enddateCategory.Value != null)
+                    var categoryMetaData = site.Metadata.FirstOrDefault(m => m.Name.Equals(categoryMetaDateName, StringComparison.OrdinalIgnoreCase));
+                    if (categoryMetaData != null && categoryMetaData.Value != null)
                     {
-                        item.CourseCategory = enddateCategory.Value.ToString();
+                        item.CourseCategory = categoryMetaData.Value.ToString();
                     }
 
                     // On a completed course a principal still in the signup role never attended,
@@ -332,7 +332,7 @@ namespace DordeVio.Managers
                     if (addToResult)
                     {
                         // One directory lookup per added principal, cached for UserCacheDuration.
-                        var user = AdManager.GetUser(p.LoginName, UserCacheDuration);
+                        var user = adManager.GetUser(p.LoginName, UserCacheDuration);
                         item.Department = user.Department;
 
                         items.Add(item);
@@ -353,27 +353,27 @@ namespace DordeVio.Managers
                 int skip = 0;
                 int iMax = 50;
                 int i = 0;
-                allSites = wpService.GetMeldeviaBusinessAppSites(instanceID, take, skip, asAdmin);
+                allSites = businessAppService.GetMeldeviaBusinessAppSites(instanceID, take, skip, asAdmin);
                 // Pages of 100 at most 50 extra times, so at most 5,100 sites are loaded; e.g.
                 // TotalCount 230 takes 3 calls.
                 if (allSites.TotalCount > take)
                 {
-                    List<SiteResult> allLocations = new List<SiteResult>();
-                    allLocations.AddRange(allSites.Sites);
+                    List<SiteResult> allSiteResults = new List<SiteResult>();
+                    allSiteResults.AddRange(allSites.Sites);
                     //upto maximum
-                    while (allLocations.Count < allSites.TotalCount && i < iMax)
+                    while (allSiteResults.Count < allSites.TotalCount && i < iMax)
                     {
                         i = i + 1;
-                        skip = allLocations.Count;
-                        SitesResult locs = wpService.GetMeldeviaBusinessAppSites(instanceID, take, skip, asAdmin);
+                        skip = allSiteResults.Count;
+                        SitesResult page = businessAppService.GetMeldeviaBusinessAppSites(instanceID, take, skip, asAdmin);
                         // An empty page adds nothing but still counts toward iMax, so a short
                         // result ends the loop only after 50 more tries.
-                        if (locs != null && locs.Sites.Count() > 0)
+                        if (page != null && page.Sites.Count() > 0)
                         {
-                            allLocations.AddRange(locs.Sites);
+                            allSiteResults.AddRange(page.Sites);
                         }
                     }
-                    allSites.Sites = allLocations;
+                    allSites.Sites = allSiteResults;
                 }
                 caching.AddToCache(key, allSites, UserCacheDuration);
             }

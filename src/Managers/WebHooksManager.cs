@@ -23,8 +23,8 @@ namespace DordeVio.Managers
 
         public void Install(HttpRequestMessage request, ProcessManager processMng,Guid processId)
         {          
-            var wizService = new MeldeviaService(logger, request);
-            ensureWebHooks(wizService, processMng, processId);
+            var meldeviaService = new MeldeviaService(logger, request);
+            ensureWebHooks(meldeviaService, processMng, processId);
         }
 
         private void ensureWebHooks(MeldeviaService meldeviaService, ProcessManager processMng, Guid processId)

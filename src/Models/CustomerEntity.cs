@@ -4,15 +4,15 @@ using Microsoft.WindowsAzure.Storage.Table;
 namespace DordeVio.Models
 {
     /// <summary>
-    /// Azure Table entity with PartitionKey set to lastName and RowKey to firstName. The
+    /// Azure Table entity holding a last change token under its partition and row key. The
     /// parameterless constructor is needed for the storage client to materialize rows.
     /// </summary>
     public class CustomerEntity : TableEntity
     {
-        public CustomerEntity(string lastName, string firstName)
+        public CustomerEntity(string partitionKey, string rowKey)
         {
-            this.PartitionKey = lastName;
-            this.RowKey = firstName;
+            this.PartitionKey = partitionKey;
+            this.RowKey = rowKey;
         }
 
         public CustomerEntity() { }

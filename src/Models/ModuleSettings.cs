@@ -76,13 +76,13 @@ namespace DordeVio.Models
         /// </summary>
         public string GetAdminADGroupName()
         {
-            string AdminADGroupName = "";
+            string adminADGroupName = "";
             if (this.AdminADGroup != null && this.AdminADGroup.Count > 0)
             {
-                AdminADGroupName = this.AdminADGroup[0].DisplayName;
+                adminADGroupName = this.AdminADGroup[0].DisplayName;
             }
 
-            return AdminADGroupName;
+            return adminADGroupName;
         }
 
     }

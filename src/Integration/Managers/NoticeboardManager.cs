@@ -58,7 +58,7 @@ namespace DordeVio.Integration.Managers
             return _siteResult;
         }
 
-        public string getSiteUrl()
+        public string GetSiteUrl()
         {
             return GetMeldeviaBusinessAppSite().SharePointWebUrl;
         }

@@ -11,7 +11,7 @@ namespace DordeVio.Integration.Objects
     public class PageableResultV1<T, TId>
     {
         public ICollection<T> Results { get; set; }
-        private int _Count;
+        private int _count;
 
         public int Count
         {
@@ -19,16 +19,16 @@ namespace DordeVio.Integration.Objects
             {
                 // An explicit positive Count wins; otherwise the id list size, then the size of
                 // the current page.
-                if (_Count > 0)
+                if (_count > 0)
                 {
-                    return _Count;
+                    return _count;
                 }else if (PageableIds.Count > 0)
                 {
                     return PageableIds.Count;
                 }
                 return Results.Count;
             }
-            set { _Count = value; }
+            set { _count = value; }
         }
 
         private ICollection<TId> _pageableIds = null;

@@ -31,7 +31,7 @@ namespace DordeVio.Integration.Services
             var bodyObj = new { };
 
             // The project admin token is used here, not the noticeboard admin token.
-            string userToken = getWPUserToken(asAdmin);
+            string userToken = getMeldeviaProjectUserToken(asAdmin);
 
             return meldeviaService.MeldeviaEndpointGet<SiteResult, dynamic>(endpointUrl, bodyObj, userToken);
         }
@@ -42,8 +42,8 @@ namespace DordeVio.Integration.Services
         public ViewDto CreateNbView(string viewId)
         {
             var serviceUrl = "/api/meldevia/noticeboard/views/";
-            var nbAdmin = getWPUserToken(true);
-            return createNbView(serviceUrl, viewId, nbAdmin);
+            var userToken = getMeldeviaProjectUserToken(true);
+            return createNbView(serviceUrl, viewId, userToken);
         }
 
         /// <summary>
@@ -58,8 +58,8 @@ namespace DordeVio.Integration.Services
         public ViewDto CreateNbViewV1(string viewId)
         {
             var serviceUrl = "/api/meldevia/noticeboard/V1/views/";
-            var nbAdmin = getWPUserToken(true);
-            return createNbView(serviceUrl, viewId, nbAdmin);
+            var userToken = getMeldeviaProjectUserToken(true);
+            return createNbView(serviceUrl, viewId, userToken);
         }
 
         public ResultsDtoV1 CreateSpSiteChannelV1(ChannelDtoV1 channelDto)
@@ -84,7 +84,7 @@ namespace DordeVio.Integration.Services
             // /api/meldevia/noticeboard/channelSets/{channelSetId}/channels/{channelId}/visible/
             var serviceUrl =
                 $"/api/meldevia/noticeboard/channelSets/{channelSetId}/channels/{channelId}/visible/";
-            var userToken = getWPUserToken(true);
+            var userToken = getMeldeviaProjectUserToken(true);
             return meldeviaService.MeldeviaEndpointPost<bool, dynamic>(serviceUrl, new { }, userToken);
         }
 
@@ -104,14 +104,14 @@ namespace DordeVio.Integration.Services
         {
             // /api/meldevia/noticeboard/channels/{channelId}/writePrincipal/
             var serviceUrl = $"/api/meldevia/noticeboard/channels/{channelId}/writePrincipal/";
-            var NBAdmin = getWPUserToken(true);
-            return meldeviaService.MeldeviaEndpointPost<PrincipalDto, dynamic>(serviceUrl, principal, NBAdmin);
+            var userToken = getMeldeviaProjectUserToken(true);
+            return meldeviaService.MeldeviaEndpointPost<PrincipalDto, dynamic>(serviceUrl, principal, userToken);
         }
 
         public ResultsDtoV1 AddReadPrincipalToChannelV1(int channelId, PrincipalDtoV1 principal)
         {
             var url = $"/api/meldevia/noticeboard/V1/channels/{channelId}/readPrincipal/";
-            var userToken = getWPUserToken(true);
+            var userToken = getMeldeviaProjectUserToken(true);
             return meldeviaService.MeldeviaEndpointPost<ResultsDtoV1, dynamic>(url, principal, userToken);
         }
 
@@ -119,8 +119,8 @@ namespace DordeVio.Integration.Services
         {
             // /api/meldevia/noticeboard/channels/{channelId}/readPrincipal/
             var serviceUrl = $"/api/meldevia/noticeboard/channels/{channelId}/readPrincipal/";
-            var NBAdmin = getWPUserToken(true);
-            return meldeviaService.MeldeviaEndpointPost<PrincipalDto, dynamic>(serviceUrl, principal, NBAdmin);
+            var userToken = getMeldeviaProjectUserToken(true);
+            return meldeviaService.MeldeviaEndpointPost<PrincipalDto, dynamic>(serviceUrl, principal, userToken);
         }
 
         /// <summary>
@@ -129,7 +129,7 @@ namespace DordeVio.Integration.Services
         public bool RemoveWritePrincipalFromChannel(int channelId, int principalId)
         {
             var url = $"/api/meldevia/noticeboard/V1/channels/{channelId}/writePrincipal/{principalId}/";
-            var userToken = getWPUserToken(true);
+            var userToken = getMeldeviaProjectUserToken(true);
             // True only when the service reports the removal; the principal is identified by the
             // URL alone.
             return meldeviaService.MeldeviaEndpointDelete<bool, dynamic>(url, new { }, userToken);
@@ -138,7 +138,7 @@ namespace DordeVio.Integration.Services
         public bool RemoveReadPrincipalFromChannel(int channelId, int principalId)
         {
             var url = $"/api/meldevia/noticeboard/V1/channels/{channelId}/readPrincipal/{principalId}/";
-            var userToken = getWPUserToken(true);
+            var userToken = getMeldeviaProjectUserToken(true);
             return meldeviaService.MeldeviaEndpointDelete<bool, dynamic>(url, new { }, userToken);
         }
 
@@ -180,7 +180,7 @@ namespace DordeVio.Integration.Services
         /// <summary>
         /// Every admin call in this class goes through here, so they all run as the project admin.
         /// </summary>
-        private string getWPUserToken(bool asAdmin)
+        private string getMeldeviaProjectUserToken(bool asAdmin)
         {
             if (asAdmin)
                 return ctxMng.GetMeldeviaProjectAdminAccessToken("");
@@ -192,12 +192,12 @@ namespace DordeVio.Integration.Services
         {
             // viewId must be a GUID string; anything else throws FormatException before any
             // request is sent.
-            var Id = System.Guid.Parse(viewId);
+            var id = System.Guid.Parse(viewId);
             // Fixed web-part defaults: 5 items per page and at most 10 pages, so a view shows up
             // to 50 items.
             var viewDto = new ViewDto
             {
-                Id = Id,
+                Id = id,
                 DeviceIdentifier = "Webpart",
                 ExtendedProperties = new ExtendedProperties
                 {

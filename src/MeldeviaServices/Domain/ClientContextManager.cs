@@ -140,10 +140,10 @@ namespace DordeVio.MeldeviaServices.Domain
         /// A pair counts as set only when both the username and the password are non-blank;
         /// otherwise both come from the default keys.
         /// </summary>
-        private accountInfo getUserNameAndPwd(string userNameKey, string passwordKey)
+        private AccountInfo getUserNameAndPwd(string userNameKey, string passwordKey)
         {
             // first check if specific account keys exist in appsettings
-            var accountInfo = new accountInfo
+            var accountInfo = new AccountInfo
             {
                 UserName = WebConfigurationManager.AppSettings.Get(userNameKey),
                 Password = WebConfigurationManager.AppSettings.Get(passwordKey)
@@ -167,7 +167,7 @@ namespace DordeVio.MeldeviaServices.Domain
             return accountInfo;
         }
 
-        private class accountInfo
+        private class AccountInfo
         {
             public string UserName { get; set; }
             public string Password { get; set; }
