@@ -102,7 +102,7 @@ namespace DordeVio.Caching
         /// Per-user entries take the request so the user can be told apart; the same key under two
         /// users holds two values.
         /// </summary>
-        void AddToUserCache < T > (HttpRequestMessage request, string sKey, T value, CacheDuration cacheDuration = CacheDuration.Medium);
+        void AddToUserCache<T>(HttpRequestMessage request, string sKey, T value, CacheDuration cacheDuration = CacheDuration.Medium);
         /// <summary>
         /// Returns whatever the implementation yields for a miss under this user and key.
         /// </summary>

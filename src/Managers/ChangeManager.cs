@@ -307,7 +307,7 @@ namespace DordeVio.Managers
             Console.WriteLine("Before execution");
             // Retrieve the results.
 
-            IEnumerable<CustomerEntity> result = table.ExecuteQuery(tableQuery) as IEnumerable<CustomerEntity>;
+            IEnumerable<CustomerEntity> result = table.ExecuteQuery(tableQuery);
             string returnString = null;
 
             if (result.Count() > 0)

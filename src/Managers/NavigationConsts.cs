@@ -12,7 +12,7 @@ namespace DordeVio.Managers
         public Tab[] tabs { get; set; }
         public NavigationConsts()
         {
-            List <Tab> t = new List<Tab>();
+            List<Tab> t = new List<Tab>();
             t.Add(new Tab { appShellUrlMethod = "sethomeurl", appShellTitleMethod = "settitle", defaultName = "Home", defaultUrl = "#!/", icon = "Home" });
             t.Add(new Tab { appShellUrlMethod = "setnewsurl", appShellTitleMethod = "settitle", defaultName = "News", defaultUrl = "#!/news/latest", icon = "Articles" });
             t.Add(new Tab { appShellUrlMethod = "setnoticeboardurl", appShellTitleMethod = "settitle", defaultName = "Noticeboard", defaultUrl = "#!/noticeboard", icon = "ActivityFeed" });

@@ -126,7 +126,7 @@ namespace DordeVio.Managers
 
         private static Guid getListID(ILogger logger, ICache caching, ClientContext clientContext, string listUrl)
         {
-            string cacheKey = $"SP:ListId:{listUrl.ToString()}";
+            string cacheKey = $"SP:ListId:{listUrl}";
 
             string cachedId = caching.GetFromCache<string>(cacheKey);
             Guid listId = Guid.Empty;

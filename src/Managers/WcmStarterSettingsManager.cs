@@ -33,7 +33,7 @@ namespace DordeVio.Managers
         {
             return new AppSettings()
             {
-                ModuleSettings = GetModuleSettings(module) as Newtonsoft.Json.Linq.JToken,
+                ModuleSettings = GetModuleSettings(module),
                 SPHostUrl = Utils.GetSPHostUrl(request),
                 CurrrentUser = GetMeldeviaUser(request)
             };
@@ -171,7 +171,6 @@ namespace DordeVio.Managers
                     {
                         fileName = $"~/App_Data/Settings/{fileName}.json";
                     }
-                    var path = HostingEnvironment.MapPath(fileName);
                     var jToken = getDataFromFile(module, fileName);
 
                     if (jToken != null)

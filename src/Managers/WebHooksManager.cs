@@ -58,7 +58,7 @@ namespace DordeVio.Managers
             {
                 // The event must exist in the platform's event list; otherwise nothing is
                 // registered and only an error is logged.
-                var eventItem = events.FirstOrDefault((x => x.name == webHookEventName));
+                var eventItem = events.FirstOrDefault(x => x.name == webHookEventName);
                 if (eventItem != null)
                 {
                     meldeviaService.MeldeviaEndpointPost<object, MeldeviaWebHook>(endpointName, new MeldeviaWebHook()

@@ -51,8 +51,7 @@ namespace DordeVio.Models
         public string CourseDocNameFieldName { get; set; }
 
         /// <summary>
-        /// Defaults to the W365CM field and role names. CategoryMetaDateName is assigned twice with
-        /// the same value.
+        /// Defaults to the W365CM field and role names.
         /// </summary>
         public SitesWithIntegration()
         {
@@ -64,7 +63,6 @@ namespace DordeVio.Models
             this.CategoryMetaDateName = "W365CM_TypeDescription";
             this.StatusCompletedValue = "completed";
             this.EndDateMetaDateName = "W365CM_Enddate";
-            this.CategoryMetaDateName = "W365CM_TypeDescription";
             this.StatusMetaDateName = "W365CM_Status";
             this.StatusCancelledValue = "cancelled";
             this.StatusDraftValue = "draft";

@@ -506,7 +506,7 @@ namespace DordeVio.Integration.Managers
                     DisplayName = g.displayName,
                     Id = Guid.Parse(g.objectId),
                     Users = null
-                }); ;
+                });
             }
             return groupList;
         }

@@ -87,13 +87,12 @@ namespace DordeVio.Integration.Managers
             try
             {
                 logger.Info(string.Format("CourseManagementMailSendingEvent. {0}", argsString));
-                var moduleSettings = stgMng.GetModuleSettingsObject("DordeVio");
+                stgMng.GetModuleSettingsObject("DordeVio");
                 bool asAdmin = true;
 
                 // Loaded as admin and cached on this instance. A later call with a different
                 // siteId still gets the first site.
                 SiteResult siteResult = GetMeldeviaBusinessAppSite(args.SiteId, asAdmin);
-                string sharePointWebUrl = siteResult.SharePointWebUrl;
 
                 // Without an integration entry for the site's instance nothing is sent and no role
                 // changes.
@@ -206,12 +205,11 @@ namespace DordeVio.Integration.Managers
             try
             {
                 logger.Info(string.Format("BusinessAppSiteRolesUpdated. {0}", argsString));
-                var moduleSettings = stgMng.GetModuleSettingsObject("DordeVio");
+                stgMng.GetModuleSettingsObject("DordeVio");
                 bool asAdmin = true;
 
                 // Cached per instance like the other path; the first siteId loaded wins.
                 SiteResult siteResult = GetMeldeviaBusinessAppSite(args.SiteId, asAdmin);
-                string sharePointWebUrl = siteResult.SharePointWebUrl;
 
                 SitesWithIntegration integrationSite = stgMng.GetSiteWithIntegration(siteResult.Instance.Id, "DordeVio");
                 // Both an integration entry and a signup role name are required. Without them the

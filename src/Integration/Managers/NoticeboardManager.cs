@@ -143,7 +143,7 @@ namespace DordeVio.Integration.Managers
 
 
                     bool isVisible = true;
-                    var moduleSettings = stgMng.GetModuleSettingsObject("DordeVio");
+                    stgMng.GetModuleSettingsObject("DordeVio");
                     logger.Info(string.Format("SetChannelVisibilityV1. ChannelSetId:{0} channel id:{1}", view.ChannelSetId.Value, created.Id));
                     // ChannelSetId.Value throws if the view has no channel set.
                     nbService.SetChannelVisibilityV1(view.ChannelSetId.Value, created.Id, isVisible);

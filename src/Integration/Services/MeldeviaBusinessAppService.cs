@@ -71,7 +71,7 @@ namespace DordeVio.Integration.Services
             // used elsewhere in this class.
             var accessToken = ctxMng.GetTenantAdminAccessToken("");
             // The response is discarded, so a failed start only shows up through the status call.
-            var result = meldeviaService.MeldeviaEndpointPost<dynamic, dynamic>(serviceUrl, new { }, accessToken);
+            meldeviaService.MeldeviaEndpointPost<dynamic, dynamic>(serviceUrl, new { }, accessToken);
         }
 
         public SitecollectionInstallationStatus InstallMeldeviaGetStatus(Guid processId)
@@ -192,7 +192,7 @@ namespace DordeVio.Integration.Services
         /// </summary>
         public int GetCreateSharePointSiteStatus(Guid processId)
         {
-            var url = $"/api/meldevia/templateManager/SiteProvisioning/status/{processId.ToString()}";
+            var url = $"/api/meldevia/templateManager/SiteProvisioning/status/{processId}";
 
             return meldeviaService.MeldeviaEndpointGet<int, dynamic>(url, new { }, "");
         }

@@ -84,10 +84,10 @@ namespace DordeVio.MeldeviaServices.Domain
                         string targetFileName = Path.GetFileNameWithoutExtension(webpartFileInfo.Name) + ".webpart";
                         // A root site collection reports "/", which would give "//_catalogs/wp" if
                         // concatenated directly.
-                        var webpartsCatalog = context.Site.ServerRelativeUrl == "/" ? $"/_catalogs/wp" : $"{context.Site.ServerRelativeUrl}/_catalogs/wp";
+                        var webpartsCatalog = context.Site.ServerRelativeUrl == "/" ? "/_catalogs/wp" : $"{context.Site.ServerRelativeUrl}/_catalogs/wp";
                         // The XML declaration is prepended by hand because XDocument.ToString
                         // omits it.
-                        var webpartCatalogFile = DeployFile(context, webpartsCatalog, targetFileName, $"{"<?xml version=\"1.0\" encoding=\"utf-8\"?>"}{webpart.ToXml()}");
+                        var webpartCatalogFile = DeployFile(context, webpartsCatalog, targetFileName, $"<?xml version=\"1.0\" encoding=\"utf-8\"?>{webpart.ToXml()}");
 
                         // set the group
                         webpartCatalogFile.ListItemAllFields["Group"] = webpart.Group;
