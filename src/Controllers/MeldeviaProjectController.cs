@@ -24,7 +24,7 @@ namespace DordeVio.Controllers
 
         [HttpPost]
         [Route("create/{processId}")]
-        public void CreateProject(Guid processId, [FromBody]DordeVio.Integration.Objects.MeldeviaProject meldeviaProject)
+        public void CreateProject(Guid processId, [FromBody]MeldeviaProject meldeviaProject)
         {
             int businessAppId = 2;
             int siteTypeId = 4; // Microsoft Groups
@@ -82,7 +82,7 @@ namespace DordeVio.Controllers
 
         [HttpGet]
         [Route("wizdomprojectinstances")]
-        public DordeVio.Integration.Objects.BusinessAppResult GetMeldeviaProjectInstances()
+        public BusinessAppResult GetMeldeviaProjectInstances()
         {
             stgMng.GetModuleSettingsObject("DordeVio");
 
@@ -94,7 +94,7 @@ namespace DordeVio.Controllers
 
         [HttpGet]
         [Route("coursemanagementinstances")]
-        public DordeVio.Integration.Objects.BusinessAppResult GetCourseManagementInstances()
+        public BusinessAppResult GetCourseManagementInstances()
         {
             stgMng.GetModuleSettingsObject("DordeVio");
 

@@ -30,15 +30,15 @@ namespace DordeVio.Controllers
 
         [HttpPost]
         [Route("courseManagementmailsending")]
-        public void CourseManagementMailSending([FromBody]DordeVio.MeldeviaServices.Objects.CourseManagementMailSendingEventArgs args)
+        public void CourseManagementMailSending([FromBody]CourseManagementMailSendingEventArgs args)
         {
             int businessAppId = 0; // Use Current WCM Starter
-            DordeVio.Integration.Managers.MeldeviaBusinessAppManager mng = new DordeVio.Integration.Managers.MeldeviaBusinessAppManager(logger, caching, Request, stgMng, businessAppId);
+            MeldeviaBusinessAppManager mng = new MeldeviaBusinessAppManager(logger, caching, Request, stgMng, businessAppId);
 
             // Call the SendOriginalCalendarInvite in a separate thread so call the global webhooks timeout
             // The request's context goes along, so the settings file can still be mapped there.
             var context = System.Web.HttpContext.Current;
-            System.Threading.Tasks.Task taskForCalendarInvite = new System.Threading.Tasks.Task(() => { System.Web.HttpContext.Current = context; mng.SendOriginalCalendarInvite(args, Request); });
+            Task taskForCalendarInvite = new Task(() => { System.Web.HttpContext.Current = context; mng.SendOriginalCalendarInvite(args, Request); });
             taskForCalendarInvite.Start();
 
         }
@@ -49,7 +49,7 @@ namespace DordeVio.Controllers
         public void BusinessAppSiteRolesUpdated([FromBody] BusinessAppSiteRolesUpdatedEventArgs args)
         {
             int businessAppId = 0; // Use Current WCM Starter
-            DordeVio.Integration.Managers.MeldeviaBusinessAppManager mng = new DordeVio.Integration.Managers.MeldeviaBusinessAppManager(logger, caching, Request, stgMng, businessAppId);
+            MeldeviaBusinessAppManager mng = new MeldeviaBusinessAppManager(logger, caching, Request, stgMng, businessAppId);
 
             mng.UpdateBusinessAppSiteRoles(args, Request);
         }

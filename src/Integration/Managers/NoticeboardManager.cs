@@ -1,10 +1,15 @@
+using DordeVio.Caching;
+using DordeVio.Domain;
 using DordeVio.Integration.Objects;
 using DordeVio.Integration.Services;
+using DordeVio.Managers;
 using DordeVio.MeldeviaServices;
 using DordeVio.MeldeviaServices.Objects;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using System.Text;
 
 namespace DordeVio.Integration.Managers
 {
@@ -15,20 +20,20 @@ namespace DordeVio.Integration.Managers
     public class NoticeboardManager
     {
         readonly ILogger logger;
-        readonly DordeVio.Caching.ICache caching;
+        readonly ICache caching;
         readonly MeldeviaService meldeviaService;
-        readonly DordeVio.Domain.MeldeviaSite meldeviaSite;
+        readonly MeldeviaSite meldeviaSite;
         readonly string spHostUrl;
         readonly int siteId;
 
-        readonly DordeVio.Managers.WcmStarterSettingsManager stgMng;
+        readonly WcmStarterSettingsManager stgMng;
         readonly NoticeboardService nbService;
         private SiteResult _siteResult;
 
         /// <summary>
         /// The siteId is fixed for the lifetime of the manager, and every lookup goes through it.
         /// </summary>
-        public NoticeboardManager(ILogger logger, DordeVio.Caching.ICache caching, HttpRequestMessage request, DordeVio.Managers.WcmStarterSettingsManager settingsManager, int siteId)
+        public NoticeboardManager(ILogger logger, ICache caching, HttpRequestMessage request, WcmStarterSettingsManager settingsManager, int siteId)
         {
             this.logger = logger;
             this.stgMng = settingsManager;
@@ -37,11 +42,11 @@ namespace DordeVio.Integration.Managers
             spHostUrl = Utils.GetSPHostUrl(request);
 
             meldeviaService = new MeldeviaService(logger, request);
-            meldeviaSite = new DordeVio.Domain.MeldeviaSite(meldeviaService);
+            meldeviaSite = new MeldeviaSite(meldeviaService);
             nbService = new NoticeboardService(logger, caching, meldeviaService);
         }
 
-        public DordeVio.Domain.MeldeviaSite MeldeviaSite
+        public MeldeviaSite MeldeviaSite
         {
             get { return meldeviaSite; }
         }
@@ -78,8 +83,8 @@ namespace DordeVio.Integration.Managers
                 var readPrincipals = getAllReadPrincipals(site);
                 var writePrincipals = getAllWritePrincipals(site);
 
-                var readPrincipalIds = new System.Collections.Generic.List<int>();
-                var writePrincipalIds = new System.Collections.Generic.List<int>();
+                var readPrincipalIds = new List<int>();
+                var writePrincipalIds = new List<int>();
                 
                 foreach (var readPrincipal in readPrincipals)
                 {
@@ -91,7 +96,7 @@ namespace DordeVio.Integration.Managers
                     writePrincipalIds.Add(writePrincipal.PrincipalID);
                 }
 
-                Integration.Objects.ChannelDtoV1 channel = new Integration.Objects.ChannelDtoV1();
+                ChannelDtoV1 channel = new ChannelDtoV1();
                 // Inheritance is broken only when rights are synced, so an unsynced channel keeps
                 // the rights of its parent.
                 channel.BreakRightsInheritance = syncRights;
@@ -293,7 +298,7 @@ namespace DordeVio.Integration.Managers
         /// This lists all channels on each call and matches on web id, case-insensitively. A
         /// channel with a null PermissionTarget would throw here.
         /// </summary>
-        private Integration.Objects.ChannelDtoV1 getSpSiteChannel(string webId)
+        private ChannelDtoV1 getSpSiteChannel(string webId)
         {
             return nbService.GetChannelsV1().Channels.Results.FirstOrDefault(ch => ch.PermissionTarget.Equals(webId, StringComparison.OrdinalIgnoreCase));
         }
@@ -301,9 +306,9 @@ namespace DordeVio.Integration.Managers
         /// As in AddPrincipalToSpChannel: users go through the V1 calls with a converted DTO;
         /// groups go through the older calls with the original DTO.
         /// </summary>
-        private void addReadAndWritePrincipalsToChannel(Integration.Objects.ChannelDtoV1 channel, System.Collections.Generic.List<DordeVio.MeldeviaServices.Objects.PrincipalDto> readPrincipals, System.Collections.Generic.List<DordeVio.MeldeviaServices.Objects.PrincipalDto> writePrincipals)
+        private void addReadAndWritePrincipalsToChannel(ChannelDtoV1 channel, List<PrincipalDto> readPrincipals, List<PrincipalDto> writePrincipals)
         {
-            System.Text.StringBuilder principalsString = new System.Text.StringBuilder();
+            StringBuilder principalsString = new StringBuilder();
             principalsString.AppendLine(string.Format("Adding read principals to channel:{0}", channel.Name));
             foreach (var readPrincipal in readPrincipals)
             {
@@ -352,9 +357,9 @@ namespace DordeVio.Integration.Managers
         /// Concatenates the principals of every role that can read. Duplicates stay, and a site
         /// with no roles returns an empty list.
         /// </summary>
-        private System.Collections.Generic.List<DordeVio.MeldeviaServices.Objects.PrincipalDto> getAllReadPrincipals(SiteResult site)
+        private List<PrincipalDto> getAllReadPrincipals(SiteResult site)
         {
-            System.Collections.Generic.List<DordeVio.MeldeviaServices.Objects.PrincipalDto> principalDtos = new System.Collections.Generic.List<DordeVio.MeldeviaServices.Objects.PrincipalDto>();
+            List<PrincipalDto> principalDtos = new List<PrincipalDto>();
             if (site != null)
             {
                 foreach (var role in site.Roles)
@@ -368,9 +373,9 @@ namespace DordeVio.Integration.Managers
 
             return principalDtos;
         }
-        private System.Collections.Generic.List<DordeVio.MeldeviaServices.Objects.PrincipalDto> getAllWritePrincipals(SiteResult site)
+        private List<PrincipalDto> getAllWritePrincipals(SiteResult site)
         {
-            System.Collections.Generic.List<DordeVio.MeldeviaServices.Objects.PrincipalDto> principalDtos = new System.Collections.Generic.List<DordeVio.MeldeviaServices.Objects.PrincipalDto>();
+            List<PrincipalDto> principalDtos = new List<PrincipalDto>();
             if (site != null)
             {
                 foreach (var role in site.Roles)
